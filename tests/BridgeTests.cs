@@ -10,8 +10,10 @@ public class BridgeTests
     internal static readonly string Folder = Path.GetDirectoryName(typeof(PaymentBridge).Assembly.Location);
     const string Origin = PaymentBridge.ExtensionOrigin + " --parent-window=0";
     const string Refused = "{\"ok\":false,\"message\":\"The payment browser could not be opened. Restart the updated launcher and try again.\"}";
+    internal const string Order = "0123456789abcdef0123456789abcdef";
+    const string PayPal = "https://www.paypal.com/checkoutnow";
 
-    internal static byte[] Run(string exe, string arguments, byte[] input)
+    internal static byte[] Run(string exe, string arguments, params byte[] input)
     {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, exe) + "\" " + arguments)
         {
@@ -42,7 +44,7 @@ public class BridgeTests
 
     internal static string Send(string json)
     {
-        return Reply(Frame(Encoding.UTF8.GetByteCount(json), json));
+        return Reply(Frame(json.Length, json));
     }
 
     [Fact]
@@ -55,10 +57,10 @@ public class BridgeTests
     public void ReturnOrderHandsOverAndDeletesTheOrder()
     {
         string path = Path.Combine(Folder, "payment-return.txt");
-        File.WriteAllText(path, "0123456789abcdef0123456789abcdef");
-        Assert.Equal("{\"ok\":true,\"order\":\"0123456789abcdef0123456789abcdef\"}", Send("{\"action\":\"returnOrder\"}"));
+        File.WriteAllText(path, Order);
+        Assert.Equal("{\"ok\":true,\"order\":\"" + Order + "\"}", Send("{\"action\":\"returnOrder\"}"));
         Assert.False(File.Exists(path));
-        File.WriteAllText(path, "0123456789ABCDEF0123456789ABCDEF");
+        File.WriteAllText(path, Order.ToUpper());
         Assert.Equal("{\"ok\":true,\"order\":\"\"}", Send("{\"action\":\"returnOrder\"}"));
     }
 
@@ -75,10 +77,8 @@ public class BridgeTests
         foreach (string host in new[] { "https://www.paypal.com", "https://www.sandbox.paypal.com" })
             foreach (string path in new[] { "/checkoutnow", "/webapps/hermes", "/cgi-bin/webscr" })
                 Assert.True(PaymentBridge.AllowedCheckout(host + path + "?token=EC-1"));
-        foreach (string url in new[] { "http://www.paypal.com/checkoutnow", "https://paypal.com/checkoutnow",
-            "https://www.paypal.com:8443/checkoutnow", "https://user@www.paypal.com/checkoutnow", "https://www.paypal.com/checkoutnow#top",
-            "https://www.paypal.com/checkoutnow?a= b", "https://www.paypal.com/checkoutnow?a=\\b", "https://www.paypal.com/signin",
-            "https://www.paypal.com/checkoutnow?t=" + new string('a', 2048) })
+        foreach (string url in new[] { PayPal.Replace("https", "http"), PayPal.Replace("www.", ""), PayPal.Replace(".com", ".com:8443"),
+            PayPal.Replace("//", "//user@"), PayPal + "#top", PayPal + "? ", PayPal + "?\\", PayPal.Replace("checkoutnow", "signin"), PayPal + "?" + new string('a', 2048) })
             Assert.False(PaymentBridge.AllowedCheckout(url), url);
     }
 
